@@ -1,3 +1,5 @@
+using System.Data;
+
 namespace CYMEVEL.Data.Common
 {
     /// <summary>
@@ -9,4 +11,13 @@ namespace CYMEVEL.Data.Common
     /// Describes what happens to an import file once it has been processed.
     /// </summary>
     public enum ImportDoneMethod { Delete, DoneFile, ChangeExtension };
+
+    /// <summary>
+    /// Receives a progress message about work done on a connection.
+    /// </summary>
+    public delegate void VerboseMessageDelegate(IDbConnection connection, string message);
+
+    public enum DBProvider { Any, MSSqlServer, Access, MySql, Oracle, ODP, ODPManaged, Postgres };
+
+    public enum SystemDirectory { Backup, Databases, Log };
 }

@@ -457,8 +457,7 @@ namespace CYMEVEL.Data.Common
                     ind.IndexName = Convert.ToString(row["index_name"]);
                     ind.Columns = Convert.ToString(row["columns"]).Split(new[] { ',' });
                     ind.IndexType = Convert.ToString(row["index_type"]);
-                    // ConstraintType is filled from the constraint_name column.
-                    ind.ConstraintType = Convert.ToString(row["constraint_name"]);
+                    ind.ConstraintType = Convert.ToString(row["constraint_type"]);
                     indexes.Add(ind);
                 }
             }
@@ -508,7 +507,7 @@ namespace CYMEVEL.Data.Common
                 sql = "SELECT table_name FROM information_schema.tables\r\n"+
                     "WHERE table_schema = '"+QuoteLiteral(schemaOrDbName)+"'";
             }
-            else if (prov == DBProvider.Oracle || prov == DBProvider.ODP)
+            else if (prov == DBProvider.Oracle || prov == DBProvider.ODP || prov == DBProvider.ODPManaged)
             {
                 if (!userTables) {
                     // Names get an owner prefix only when no owner filter is given, so the results
@@ -902,6 +901,33 @@ namespace CYMEVEL.Data.Common
             return exist;
         }
 
+        public static bool TestColumn(this IDbConnection conn, string columnName, string tableName)
+        {
+            bool exist = false;
+            using (var cmd = conn.CreateCommand())
+            {
+                var prefix = "@";
+                if (conn.IsORACLE())
+                {
+                    prefix = ":";
+                    cmd.CommandText = "SELECT COLUMN_NAME FROM user_tab_columns WHERE TABLE_NAME = :tableName AND COLUMN_NAME = :columnName";
+                }
+                else
+                {
+                    cmd.CommandText = "SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @tableName AND COLUMN_NAME = @columnName";
+                }
+                foreach (var param in new[] { new[] { "tableName", tableName }, new[] { "columnName", columnName } })
+                {
+                    var p = cmd.CreateParameter();
+                    p.ParameterName = prefix + param[0];
+                    p.Value = param[1];
+                    cmd.Parameters.Add(p);
+                }
+                if (cmd.ExecuteScalar() is string) exist = true;
+            }
+            return exist;
+        }
+
         public static bool TestTableSpace(this IDbConnection conn, string tableName)
         {
             bool exist = false;
@@ -1000,7 +1026,10 @@ namespace CYMEVEL.Data.Common
             {
                 foreach (var sql in sqlList)
                 {
-                    var table = connection.GetDataTable(sql, false);
+                    var table = connection.GetDataTable(sql, keep);
+                    // Detached from its own DataSet and named as an adapter names result sets.
+                    table.DataSet.Tables.Remove(table);
+                    table.TableName = set.Tables.Count == 0 ? "Table" : "Table" + set.Tables.Count;
                     set.Tables.Add(table);
                 }
             }
