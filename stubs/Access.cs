@@ -1,5 +1,5 @@
-// Stand-in for Access (OleDb with Jet), which these machines can't run: named like the real provider's classes,
-// it records statements and answers them as StandInConnection does.
+// Stand-in for Access (OleDb with Jet), which these machines can't run: named like the real
+// provider's classes, it records statements and answers them as StandInConnection does.
 using System.Data.Common;
 
 namespace StandIns.Access
