@@ -129,13 +129,13 @@ namespace CYMEVEL.Data.Common
 
                     var path1 = Path.Combine(bacpth, bacdbName);
                     // Incremental mode takes a log backup, which fails for databases in SIMPLE
-                    // recovery. The .trn default applies only when no extension is given.
+                    // recovery. The .trn and .bak defaults apply only when no extension is given.
                     if (incremental)
                     {
                         backtype = "LOG";
                         if (string.IsNullOrEmpty(ext)) ext = ".trn";
                     }
-                    else
+                    else if (string.IsNullOrEmpty(ext))
                     {
                         ext = ".bak";
                     }
@@ -164,6 +164,10 @@ namespace CYMEVEL.Data.Common
                         dele(connection, "Executing SQL: " + commands[i]);
                     }
                     Execute(connection, commands[i]);
+                }
+                if (dele != null)
+                {
+                    con.InfoMessage -= infoEvent;
                 }
             }
             else if (connection.IsMySQLServer())
@@ -302,7 +306,7 @@ namespace CYMEVEL.Data.Common
             }
             else
             {
-                val = dat.ToString("dd-MM-yyyy");
+                val = "'" + dat.ToString("dd-MM-yyyy") + "'";
             }
             return val;
         }
@@ -618,8 +622,8 @@ namespace CYMEVEL.Data.Common
                 else if (connection.IsORACLE())
                 {
                     sql = "SELECT FILE_NAME As Path, TABLESPACE_NAME As Name,  " +  
-                        "USER_BYTES / 1024.0 As CurrentSizeInMB,  " +
-                           "MAXBYTES / 1024.0 As MaxSizeInMB FROM  " +
+                        "USER_BYTES / 1048576.0 As CurrentSizeInMB,  " +
+                           "MAXBYTES / 1048576.0 As MaxSizeInMB FROM  " +
                            "DBA_DATA_FILES";
                 }
 

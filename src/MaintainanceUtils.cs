@@ -38,7 +38,8 @@ namespace CYMEVEL.Data.Common
             }
 
             m_connection = connection;
-            m_tableName = tableName;
+            // Upper-cased as the dictionary lookup and the quoted DDL both need it.
+            m_tableName = tableName.ToUpperInvariant();
         }
 
         public static void ConvertColumn(
@@ -140,8 +141,8 @@ namespace CYMEVEL.Data.Common
             string sourceColumn = EscapeDbObjectName(sourceColumnName);
             string targetColumn = EscapeDbObjectName(targetColumnName);
 
-            // Only rows with a source value and an empty target are picked, so copied rows drop
-            // out and the loop ends once nothing matches.
+            // Only rows with a source value, a non-null cast and an empty target are picked, so
+            // copied rows drop out and the loop ends once nothing matches.
             while (true)
             {
                 string sql = $@"
@@ -155,6 +156,7 @@ WHERE ROWID IN
         SELECT ROWID AS rid
         FROM {fullTableName}
         WHERE {sourceColumn} IS NOT NULL
+          AND CAST({sourceColumn} AS {resolvedTargetType}) IS NOT NULL
           AND {targetColumn} IS NULL
           AND ROWNUM <= {MigrationChunkSize}
     )
@@ -325,8 +327,9 @@ WHERE OWNER = NVL(:ownerName, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'))
             if (string.Equals(normalizedTargetType, "NVARCHAR2", StringComparison.OrdinalIgnoreCase))
             {
                 // The length is clamped to 1 through 2000, for example CHAR_LENGTH 4000 gives
-                // NVARCHAR2(2000) and a missing length gives 2000.
-                int length = sourceColumn.CharLength ?? sourceColumn.DataLength ?? 2000;
+                // NVARCHAR2(2000), and a missing length or the 0 of a non-character type gives
+                // 2000.
+                int length = sourceColumn.CharLength == 0 ? 2000 : sourceColumn.CharLength ?? sourceColumn.DataLength ?? 2000;
                 length = Math.Min(Math.Max(length, 1), 2000);
                 return "NVARCHAR2(" + length.ToString(CultureInfo.InvariantCulture) + ")";
             }

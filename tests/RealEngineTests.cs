@@ -34,7 +34,7 @@ namespace Data.Common.Tests
             Assert.Equal(value, c.ExecuteScalar("SELECT " + c.EscapeString(value)));
             Assert.Equal(escaped, c.EscapeName(name));
             Assert.Equal(escaped, c.GetFullTableName(name));
-            Assert.Equal("31-01-2024", c.EscapeDate(new DateTime(2024, 1, 31)));
+            Assert.Equal("'31-01-2024'", c.EscapeDate(new DateTime(2024, 1, 31)));
         }
 
         [Theory]

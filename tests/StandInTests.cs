@@ -184,6 +184,13 @@ namespace Data.Common.Tests
             c.Statements.Clear();
             MaintainanceUtils.ConvertColumn(c, "ORDERS", "NAME");
             Assert.Single(c.Statements);
+
+            // A number has no character length; its owner and table are given in lower case.
+            c = StandIn<OracleConnection>();
+            c.Answer("ALL_TAB_COLUMNS", Rows("OWNER,TABLE_NAME,COLUMN_NAME,DATA_TYPE,DATA_LENGTH,CHAR_LENGTH,DATA_PRECISION,DATA_SCALE",
+                "APP", "ORDERS", "AMOUNT", "NUMBER", 22, 0, 10, 2));
+            MaintainanceUtils.ConvertColumn(c, "app.orders", "amount");
+            Assert.Contains("ALTER TABLE \"APP\".\"ORDERS\" ADD \"AMOUNT\" NVARCHAR2(2000)", c.Statements);
             Assert.Throws<NotSupportedException>(() => MaintainanceUtils.ConvertColumn(StandIn<SqlConnection>(), "ORDERS", "NAME"));
         }
     }
