@@ -111,9 +111,9 @@ namespace CYMEVEL.Data.Common
                     {
                         continue;
                     }
-                    var backtype = "DATABASE";
-                    var bacpth = path;
-                    var bacdbName = db;
+                    var backupType = "DATABASE";
+                    var backupFolder = path;
+                    var backupName = db;
 
                     // With makeFolders set, each database gets its own subfolder, and the file
                     // name carries a local timestamp. For example, Sales at 2:30:05 PM becomes
@@ -121,43 +121,43 @@ namespace CYMEVEL.Data.Common
                     // kept.
                     if (makeFolders)
                     {
-                        bacpth = Path.Combine(bacpth, db);
-                        if (!Directory.Exists(bacpth)) Directory.CreateDirectory(bacpth);
+                        backupFolder = Path.Combine(backupFolder, db);
+                        if (!Directory.Exists(backupFolder)) Directory.CreateDirectory(backupFolder);
 
-                        bacdbName = db + "_" + DateTime.Now.ToString("yyyyMMddHHmmss");
+                        backupName = db + "_" + DateTime.Now.ToString("yyyyMMddHHmmss");
                     }
 
-                    var path1 = Path.Combine(bacpth, bacdbName);
+                    var backupFile = Path.Combine(backupFolder, backupName);
                     // Incremental mode takes a log backup, which fails for databases in SIMPLE
                     // recovery. The .trn and .bak defaults apply only when no extension is given.
                     if (incremental)
                     {
-                        backtype = "LOG";
+                        backupType = "LOG";
                         if (string.IsNullOrEmpty(ext)) ext = ".trn";
                     }
                     else if (string.IsNullOrEmpty(ext))
                     {
                         ext = ".bak";
                     }
-                    path1 += ext;
+                    backupFile += ext;
 
                     // The database name is quoted as an identifier and the file path as a literal,
                     // so names that contain brackets or quotes still produce valid T-SQL.
-                    var cmt = "BACKUP " + backtype + " " + connection.EscapeName(db) + " TO DISK = '" + QuoteLiteral(path1) + "'";
+                    var sql = "BACKUP " + backupType + " " + connection.EscapeName(db) + " TO DISK = '" + QuoteLiteral(backupFile) + "'";
 
-                    commands.Add(cmt);
-                    files.Add(path1);
+                    commands.Add(sql);
+                    files.Add(backupFile);
                 }
                 // The commands and file paths are built as parallel lists with the same index. An
                 // existing file is made writable and deleted first, so the backup starts a fresh
                 // file instead of appending a backup set to the old one.
                 for (int i = 0; i < files.Count; i++ )
                 {
-                    var file1 = files[i];
-                    if (File.Exists(file1))
+                    var file = files[i];
+                    if (File.Exists(file))
                     {
-                        File.SetAttributes(file1, FileAttributes.Normal);
-                        File.Delete(file1);
+                        File.SetAttributes(file, FileAttributes.Normal);
+                        File.Delete(file);
                     }
                     if (dele != null)
                     {
