@@ -236,7 +236,7 @@ namespace CYMEVEL.Data.Common
 
         public static List<string> GetColumnNames(this IDbConnection connection, string[] colNames = null, string tableName = null, string[] dataTypes = null)
         {
-            List<string> tables = null;
+            List<string> columns = null;
             if (connection.IsMSSQLServer() || connection.IsORACLE())
             {
                 var sql = @"select table_schema + '.' + table_name + '.' + column_name, DATA_TYPE from information_schema.COLUMNS";
@@ -263,13 +263,13 @@ namespace CYMEVEL.Data.Common
                 var table = GetDataTable(connection, sql, false);
                 // Only the first column is returned: schema.table.column. The data type is
                 // selected but not read.
-                tables = table.GetValues<String>();
+                columns = table.GetValues<String>();
             }
             else
             {
                 throw new ArgumentException("Database not supported for this operation");
             }
-            return tables;
+            return columns;
         }
 
         public static string EscapeName(this IDbConnection connection, string name)
@@ -804,9 +804,9 @@ namespace CYMEVEL.Data.Common
             }
 
 
-            foreach (var tab1 in tables)
+            foreach (var sourceTable in tables)
             {
-                foreach (DataRow row in tab1.Rows)
+                foreach (DataRow row in sourceTable.Rows)
                 {
                     filterList.Clear();
                     foreach (var fieldName in fieldNames)
@@ -823,7 +823,7 @@ namespace CYMEVEL.Data.Common
                         }
                     }
                     //Build dest table
-                    foreach (DataColumn col in tab1.Columns)
+                    foreach (DataColumn col in sourceTable.Columns)
                     {
                         // The destination grows a column for each new name, with the type from the
                         // first table that has it. Later tables only overwrite values in columns
@@ -843,7 +843,7 @@ namespace CYMEVEL.Data.Common
                         newRow = tab.NewRow();
                         tab.Rows.Add(newRow);
                     }
-                    foreach (DataColumn col in tab1.Columns)
+                    foreach (DataColumn col in sourceTable.Columns)
                     {
                         newRow[col.ColumnName] = row[col.ColumnName];
                     }
@@ -1116,7 +1116,7 @@ namespace CYMEVEL.Data.Common
                         using (var cmd = connection.CreateCommand())
                         {
                             var dset = new DataSet();
-                            var doCommitName = false;
+                            var isQuery = false;
                             // A name that starts with "SELECT " is used as the query itself and
                             // keeps the table name the adapter gives it. Any other text is treated
                             // as a table name, escaped, and used as the result's table name.
@@ -1124,7 +1124,7 @@ namespace CYMEVEL.Data.Common
                             else
                             {
                                 cmd.CommandText = tn;
-                                doCommitName = true;
+                                isQuery = true;
                             }
                             dda.SelectCommand = cmd;
                             // FillSchema with SchemaType.Source reads the column layout and keys
@@ -1132,7 +1132,7 @@ namespace CYMEVEL.Data.Common
                             var arr = da.FillSchema(dset, SchemaType.Source);
                             if (arr.Length > 0)
                             {
-                                if (!doCommitName ) arr[0].TableName = tn;
+                                if (!isQuery ) arr[0].TableName = tn;
                                 tables.Add(arr[0]);
                             }
                         }
@@ -1158,14 +1158,14 @@ namespace CYMEVEL.Data.Common
 
         public static List<T> GetValues<T>(this DataTable table)
         {
-            List<T> tables = new List<T>();
+            List<T> values = new List<T>();
             foreach (DataRow row in table.Rows)
             {
                 // Only the first column of each row is converted to T. A DBNull value fails for
                 // value types.
-                tables.Add((T)Convert.ChangeType(row[0], typeof(T)));
+                values.Add((T)Convert.ChangeType(row[0], typeof(T)));
             }
-            return tables;
+            return values;
         }
 
         public static void Update(this DataTable table, bool close = false)
