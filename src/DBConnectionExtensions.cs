@@ -452,7 +452,6 @@ namespace CYMEVEL.Data.Common
                 // statement.
                 sql += "\r\nand t.is_ms_shipped <> 1\r\norder by schema_name(t.schema_id) + '.' + t.[name]";
 
-                var orgName = connection.Database;
                 var table = GetDataTable(connection, sql, false);
                 foreach (DataRow row in table.Rows)
                 {
@@ -1001,18 +1000,11 @@ namespace CYMEVEL.Data.Common
 
         public static DataTable GetDataTable(this IDbConnection connection, string sql, bool keep = false)
         {
-            try
-            {
-                // The command is created here and handed on. GetDataTable(IDbCommand) disposes it
-                // unless keep is set.
-                var cmd = connection.CreateCommand();
-                cmd.CommandText = sql;
-                return GetDataTable(cmd, keep);
-            }
-            finally
-            {
-
-            }
+            // The command is created here and handed on. GetDataTable(IDbCommand) disposes it
+            // unless keep is set.
+            var cmd = connection.CreateCommand();
+            cmd.CommandText = sql;
+            return GetDataTable(cmd, keep);
         }
 
         public static DataRow GetDataRow(this IDbConnection connection, string sql)

@@ -260,7 +260,7 @@ WHERE OWNER = NVL(:ownerName, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'))
   AND TABLE_NAME = :tableName
   AND COLUMN_NAME = :columnName";
 
-                AddParameter(command, "ownerName", ownerName ?? (object)DBNull.Value);
+                AddParameter(command, "ownerName", ownerName);
                 // Names are upper-cased to match the dictionary, so quoted mixed-case identifiers
                 // will not be found.
                 AddParameter(command, "tableName", tableName.ToUpperInvariant());
